@@ -1,15 +1,18 @@
+#if WINDOWS
 using Microsoft.Maui.Handlers;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
+#endif
 
 namespace drabeRa.Controls;
 
 // Editor whose Tab key inserts a tab character instead of moving the focus on.
 public class TableAwareEditor : Editor
 {
+#if WINDOWS
     /// <summary>
     /// Remembers which native text boxes already carry the Tab hook, without keeping them alive, so
     /// a re-run mapping never adds a second handler.
@@ -52,4 +55,5 @@ public class TableAwareEditor : Editor
             e.Handled = true;
         };
     }
+#endif
 }

@@ -52,13 +52,7 @@ public partial class NotesListPage : ContentPage
 
 	private void OnHubStateChanged(HubConnectionStatus status)
 	{
-		var (color, text) = status switch
-		{
-			HubConnectionStatus.Connected => (Colors.LimeGreen, "Online"),
-			HubConnectionStatus.Connecting => (Colors.Orange, "Verbinde"),
-			HubConnectionStatus.Reconnecting => (Colors.OrangeRed, "Reconnect"),
-			_ => (Colors.Red, "Offline"),
-		};
+		var (color, text) = StatusDisplay(status);
 		// The hub can report state from a background thread, and header controls may only be
 		// touched on the main thread.
 		MainThread.BeginInvokeOnMainThread(() =>
@@ -68,7 +62,16 @@ public partial class NotesListPage : ContentPage
 		});
 	}
 
-	private async void OnHeaderNewNoteClicked(object? sender, EventArgs e)
+	/// <summary>Punktfarbe und Text des Verbindungsstands; auch die Fenster-Titelleiste zeigt ihn so.</summary>
+	internal static (Color Color, string Text) StatusDisplay(HubConnectionStatus status) => status switch
+	{
+		HubConnectionStatus.Connected => (Colors.LimeGreen, "Online"),
+		HubConnectionStatus.Connecting => (Colors.Orange, "Verbinde"),
+		HubConnectionStatus.Reconnecting => (Colors.OrangeRed, "Reconnect"),
+		_ => (Colors.Red, "Offline"),
+	};
+
+	internal async void OnHeaderNewNoteClicked(object? sender, EventArgs e)
 	{
 		var username = _auth.CurrentUsername ?? "";
 		// Without a logged-in user there is no owner to assign, so the new-note button does
@@ -86,10 +89,10 @@ public partial class NotesListPage : ContentPage
 		await OpenNoteAsync(note);
 	}
 
-	private async void OnHeaderLogClicked(object? sender, EventArgs e)
+	internal async void OnHeaderLogClicked(object? sender, EventArgs e)
 		=> await Shell.Current.GoToAsync("LogPage");
 
-	private async void OnHeaderSettingsClicked(object? sender, EventArgs e)
+	internal async void OnHeaderSettingsClicked(object? sender, EventArgs e)
 		=> await Shell.Current.GoToAsync("SettingsPage");
 
 	// Bündelt viele kurze Änderungen zu losen Refreshes — statt pro Tastendruck/Datenevent
@@ -126,7 +129,8 @@ public partial class NotesListPage : ContentPage
 		// Size passes with zero width can arrive during layout, and they would otherwise clamp the
 		// grid to one column.
 		if (width <= 0) return;
-		const double minColWidth = 260;
+		var minColWidth = _settings.KachelZielbreite;
+		// The column width follows the tile size; the figures below are for Mittel (260).
 		// The first pass derives the span from width / 260 and clamps it to 1–6, e.g. 800 px gives
 		// 3. Later passes keep the previous span and move it one column at a time, with a 40 px
 		// band on each side. At span 3 it grows only above 1080 px (4 × 260 + 40) and shrinks only
@@ -168,6 +172,8 @@ public partial class NotesListPage : ContentPage
 		if (_mode != NotesListMode.Trash) sorted = sorted.OrderByDescending(n => n.IsPinned);
 		UpdateEmptyViewText();
 
+		// The tile size sets the preview's line count.
+		Resources["KachelTextzeilen"] = _settings.KachelTextzeilen;
 		var items = sorted.Select(n => new NoteListItem(n, username, _mode)).ToList();
 		NotesList.ItemsSource = items;
 

@@ -144,6 +144,20 @@ public partial class SettingsPage : ContentPage
     }
 
     /// <summary>
+    /// Writes the current setting of each choice into its value label, through the option arrays.
+    /// </summary>
+    private void RefreshValueLabels()
+    {
+        AppThemeValue.Text = ThemeOptions[ThemeIndex(_settings.AppTheme)];
+        NoteColorModeValue.Text = NoteColorOptions[_settings.KeepNoteColorsLight ? 1 : 0];
+        FontScaleValue.Text = FontScaleOptions[(int)_settings.FontScale];
+        NoteTextColorValue.Text = NoteTextColorOptions[_settings.NoteTextColor.Equals("#FFFFFF", StringComparison.OrdinalIgnoreCase) ? 1 : 0];
+        SortOrderValue.Text = SortOrderOptions[(int)_settings.NoteSortOrder];
+        GroupingValue.Text = GroupingOptions[(int)_settings.NoteGrouping];
+        KachelGroesseValue.Text = KachelGroesseOptions[(int)_settings.KachelGroesse];
+    }
+
+    /// <summary>
     /// Maps the theme to its position in ThemeOptions; System and any unknown value fall to the
     /// last entry.
     /// </summary>

@@ -4,7 +4,9 @@ using drabeRa.Pages;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 
 namespace drabeRa.Services;
 
@@ -156,14 +158,20 @@ public class NoteWindowService
 
     private static Task<bool> ApplyOnTopAsync(Window window, bool onTop)
     {
-        // Succeeds only when the native window is a WinUI window with an overlapped presenter;
-        // otherwise it reports false and nothing is stored.
+        // Succeeds only when the native window is a WinUI window with an overlapped presenter
+        // or a Mac Catalyst window whose NSWindow was found; otherwise it reports false and
+        // nothing is stored.
+#if WINDOWS
         if (window.Handler?.PlatformView is Microsoft.UI.Xaml.Window winWindow &&
             winWindow.AppWindow?.Presenter is OverlappedPresenter presenter)
         {
             presenter.IsAlwaysOnTop = onTop;
             return Task.FromResult(true);
         }
+#elif MACCATALYST
+        if (window.Handler?.PlatformView is UIKit.UIWindow macWindow)
+            return drabeRa.Platforms.MacCatalyst.MacWindowInterop.SetFloatingAsync(macWindow, onTop);
+#endif
         return Task.FromResult(false);
     }
 
@@ -222,6 +230,10 @@ public class NoteWindowService
     /// </summary>
     private void ApplyWindowChrome(Window window, (double X, double Y, double Width, double Height) frame, NoteEditPage page)
     {
+#if MACCATALYST
+        if (window.Handler?.PlatformView is UIKit.UIWindow macWindow)
+            drabeRa.Platforms.MacCatalyst.MacWindowInterop.SetFrame(macWindow, frame.X, frame.Y, frame.Width, frame.Height);
+#endif
         MainThread.BeginInvokeOnMainThread(async () =>
         {
             await ApplyInitialOnTopAsync(window, page);

@@ -83,6 +83,11 @@ public class WidgetDataService
     private IEnumerable<string> TargetPaths()
     {
         yield return Path.Combine(FileSystem.AppDataDirectory, FileName);
+#if MACCATALYST || IOS
+        // The widget extension reads the shared App Group container.
+        if (AppGroupBridge.ContainerPath() is { } container)
+            yield return Path.Combine(container, FileName);
+#endif
     }
 
     /// <summary>

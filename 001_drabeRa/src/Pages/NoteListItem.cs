@@ -1,0 +1,43 @@
+using drabeRa.Services;
+using quateBex;
+
+namespace drabeRa.Pages;
+
+/// <summary>
+/// Eine Kachel der Notizliste: Vorschau, Farben aus der NoteColorPalette, Markierungen
+/// und die beiden Kontextmenue-Texte des Ansichtsmodus.
+/// </summary>
+public class NoteListItem
+{
+    public NoteListItem(NoteDto note, string currentUsername, NotesListMode mode)
+    {
+        OriginalNote = note;
+        var shared = note.Coworkers.Count > 0
+            || !string.Equals(note.OwnerId, currentUsername, StringComparison.OrdinalIgnoreCase);
+        Marks = (note.IsPinned ? "📌" : "") + (note.AlarmAtUtc.HasValue ? "⏰" : "") + (shared ? "👥" : "");
+        Meta = note.UpdatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm")
+            + (string.Equals(note.OwnerId, currentUsername, StringComparison.OrdinalIgnoreCase) ? "" : " · von " + note.OwnerId);
+        (PrimaryActionText, SecondaryActionText) = mode == NotesListMode.Trash
+            ? ("Wiederherstellen", "Endgültig löschen")
+            : (note.IsPinned ? "Lösen" : "Anpinnen", note.IsArchived ? "Aus dem Archiv holen" : "Archivieren");
+    }
+
+    public NoteDto OriginalNote { get; }
+    public Guid Id => OriginalNote.Id;
+    public string Title => string.IsNullOrWhiteSpace(OriginalNote.Title) ? "(Ohne Titel)" : OriginalNote.Title;
+    public bool IsPinned => OriginalNote.IsPinned;
+    public bool IsArchived => OriginalNote.IsArchived;
+
+    public string Preview => OriginalNote.Text.Trim();
+    public string Marks { get; }
+    public string Meta { get; }
+
+    public Color Background => NoteColorPalette.CardBackground(OriginalNote.Color);
+    public Color HeaderBackground => NoteColorPalette.CardHeaderBackground(OriginalNote.Color);
+    public Color TextColor => NoteColorPalette.CardText;
+    public Color MetaTextColor => NoteColorPalette.CardMetaText;
+    public Color Stroke => NoteColorPalette.CardStroke;
+
+    public string PrimaryActionText { get; }
+    public string SecondaryActionText { get; }
+}

@@ -1,0 +1,7 @@
+namespace quateBex;
+
+public class LoginRequest
+{
+    public string Username { get; set; } = "";
+    public string Password { get; set; } = "";
+}
