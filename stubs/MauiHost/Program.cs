@@ -67,8 +67,9 @@ public static class Screen
 {
     public const string Help = """
         Befehle: tap <Name|Text>       Knopf, Toolbar-Eintrag oder antippbares Label
-                 type <Name|Platzhalter> <Text>
-                 toggle <Name>          Schalter oder Checkbox
+                 type <Name|Platzhalter> <Text>   (\n ist Enter)
+                 caret <Name> <Zeile>   Schreibmarke hinter das erste Zeichen der Zeile
+                 toggle <Name|Text>     Schalter oder Checkbox
                  pick <n>               Listeneintrag n oeffnen
                  item <n> <Text>        Knopf oder Kontextmenue-Eintrag in Listeneintrag n
                  back | resume | notifications | notify <n> | quit   (leere Zeile: neu zeigen)
@@ -141,6 +142,8 @@ public static class Screen
             Entry entry => $"{name}[{(string.IsNullOrEmpty(entry.Text) ? "(" + entry.Placeholder + ")" : entry.IsPassword ? "*****" : entry.Text)}]",
             Editor editor => $"{name}[{(string.IsNullOrEmpty(editor.Text) ? "(" + editor.Placeholder + ")" : editor.Text.Replace("\n", " / "))}]",
             Button button => $"[ {button.Text} ]",
+            DatePicker date => $"{name}[{date.Date:dd.MM.yyyy}]",
+            TimePicker time => $"{name}[{time.Time:hh\\:mm}]",
             Switch toggle => $"{name}({(toggle.IsToggled ? "an" : "aus")})",
             CheckBox check => $"{name}[{(check.IsChecked ? "x" : " ")}]",
             _ => ""
@@ -207,10 +210,30 @@ public static class Screen
                 return "";
             case "type":
                 var parts = rest.Split(' ', 2);
-                ((InputView)Find(page, parts[0])).Text = parts.Length > 1 ? parts[1] : "";
+                var typed = parts.Length > 1 ? parts[1].Replace("\\n", "\n") : "";
+                switch (Find(page, parts[0]))
+                {
+                    case DatePicker date: date.Date = DateTime.ParseExact(typed, "dd.MM.yyyy", null); break;
+                    case TimePicker time: time.Time = TimeSpan.Parse(typed); break;
+                    case InputView input:
+                        // Typed one character at a time, as a keyboard does; "\n" is Enter.
+                        input.Text = "";
+                        foreach (var character in typed)
+                            input.Text += character;
+                        break;
+                }
+                return "";
+            case "caret":
+                // The caret right after the first character of line n, where a checkbox sits.
+                var (editor, lineNumber) = ((Editor)Find(page, rest.Split(' ')[0]), int.Parse(rest.Split(' ')[1]));
+                editor.CursorPosition = string.Join("\n", (editor.Text ?? "").Split('\n').Take(lineNumber - 1)).Length + (lineNumber > 1 ? 2 : 1);
                 return "";
             case "toggle":
-                switch (Find(page, rest))
+                var control = Find(page, rest);
+                // A label names the switch or check box beside it.
+                if (control is Label { Parent: Layout row })
+                    control = row.Children.First(c => c is Switch or CheckBox);
+                switch (control)
                 {
                     case Switch toggle: toggle.IsToggled = !toggle.IsToggled; break;
                     case CheckBox check: check.IsChecked = !check.IsChecked; break;

@@ -17,6 +17,10 @@ public partial class NoteEditPage : ContentPage
     private readonly NotesSyncService _sync;
     private readonly SettingsService _settings;
     private readonly AppLogService _log;
+    private readonly AuthService _auth;
+    private readonly StickiesHubService _hub;
+    private readonly NoteWindowService _noteWindows;
+    private readonly Button _onTopButton = new() { Text = "📌", BackgroundColor = Colors.Transparent, Padding = new Thickness(8, 0) };
     // One save at a time, so a new note is never created twice.
     private readonly SemaphoreSlim _saveLock = new(1, 1);
     private CancellationTokenSource? _saveDelay;
@@ -24,12 +28,22 @@ public partial class NoteEditPage : ContentPage
     private bool _loading;
     private bool _dirty;
 
-    public NoteEditPage(NotesSyncService sync, SettingsService settings, AppLogService log)
+    public NoteEditPage(NotesSyncService sync, SettingsService settings, AppLogService log, AuthService auth,
+        StickiesHubService hub, NoteWindowService noteWindows)
     {
         InitializeComponent();
         _sync = sync;
         _settings = settings;
         _log = log;
+        _auth = auth;
+        _hub = hub;
+        _noteWindows = noteWindows;
+        _onTopButton.Clicked += OnOnTopClicked;
+        TextEditor.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Editor.CursorPosition))
+                OnCaretMoved();
+        };
     }
 
     /// <summary>Set by NoteWindowService when the page is a note window's content.</summary>
@@ -76,8 +90,32 @@ public partial class NoteEditPage : ContentPage
     {
         if (_loading || _note is null)
             return;
+        if (sender == TextEditor && Checklist.AfterTyping(e.OldTextValue ?? "", e.NewTextValue ?? "") is { } typed)
+            Rewrite(typed.Text, typed.Caret);
         _dirty = true;
         ScheduleSave();
+    }
+
+    /// <summary>Putting the caret on a checkbox toggles it.</summary>
+    private void OnCaretMoved()
+    {
+        if (_loading || _note is null)
+            return;
+        var caret = TextEditor.CursorPosition;
+        if (Checklist.ToggleAt(TextEditor.Text ?? "", caret, _settings.ChecklistSortDoneLast) is not { } toggled)
+            return;
+        Rewrite(toggled, Math.Min(caret + 1, toggled.Length));
+        _dirty = true;
+        ScheduleSave();
+    }
+
+    /// <summary>Replaces the editor's text from a checklist rule without running the rules again.</summary>
+    private void Rewrite(string text, int caret)
+    {
+        _loading = true;
+        TextEditor.Text = text;
+        TextEditor.CursorPosition = caret;
+        _loading = false;
     }
 
     /// <summary>Saves once typing has paused; every keystroke restarts the wait.</summary>
@@ -94,6 +132,14 @@ public partial class NoteEditPage : ContentPage
             return;
         }
         await SaveAsync();
+    }
+
+    /// <summary>Saves at once, also when only an option changed; a new note gets its id this way.</summary>
+    private Task SaveNowAsync()
+    {
+        _saveDelay?.Cancel();
+        _dirty = true;
+        return SaveAsync();
     }
 
     /// <summary>
@@ -152,9 +198,199 @@ public partial class NoteEditPage : ContentPage
     public void ShowOnTopState(bool onTop)
     {
         IsOnTop = onTop;
+        _onTopButton.Opacity = onTop ? 1 : 0.4;
     }
 
-    public View BuildWindowTitleBarTrailing() => new HorizontalStackLayout();
+    /// <summary>The note window's title bar: the pin that keeps the window on top.</summary>
+    public View BuildWindowTitleBarTrailing() => new HorizontalStackLayout { Children = { _onTopButton } };
 
-    public IEnumerable<IView> TitleBarPassthrough() => [];
+    public IEnumerable<IView> TitleBarPassthrough() => [_onTopButton];
+
+    private async void OnOnTopClicked(object? sender, EventArgs e)
+    {
+        if (Window is null)
+            return;
+        var wanted = !IsOnTop;
+        var gesetzt = await _noteWindows.SetOnTopAsync(Window, CurrentNoteId, wanted);
+        ShowOnTopState(gesetzt ? wanted : IsOnTop);
+    }
+
+    // ------------------------------------------------------------
+    // Optionen
+    // ------------------------------------------------------------
+
+    private bool IsOwner => _note is not null
+        && (_note.Id == Guid.Empty || string.Equals(_note.OwnerId, _auth.CurrentUsername, StringComparison.OrdinalIgnoreCase));
+
+    private async void OnOptionsClicked(object? sender, EventArgs e)
+    {
+        if (_note is null)
+            return;
+        _loading = true;
+        PinSwitch.IsToggled = _note.IsPinned;
+        ArchiveSwitch.IsToggled = _note.IsArchived;
+        var alarm = _note.AlarmAtUtc is { } utc ? DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime() : DateTime.Now.AddHours(1);
+        AlarmDatePicker.Date = alarm.Date;
+        AlarmTimePicker.Time = new TimeSpan(alarm.Hour, alarm.Minute, 0);
+        _loading = false;
+        ShowOptionState();
+        SharePanel.IsVisible = IsOwner;
+        OptionsPanel.IsVisible = true;
+        if (IsOwner)
+            await LoadShareTargetsAsync();
+    }
+
+    private void OnOptionsCloseClicked(object? sender, EventArgs e) => OptionsPanel.IsVisible = false;
+
+    /// <summary>Colour marks, alarm text and the buttons that depend on owner and id.</summary>
+    private void ShowOptionState()
+    {
+        ColorRow.Children.Clear();
+        foreach (var (name, hex) in NoteColorPalette.LightColors)
+        {
+            var chosen = string.Equals(_note!.Color, hex, StringComparison.OrdinalIgnoreCase);
+            var swatch = new Button
+            {
+                Text = chosen ? "✓ " + name : name,
+                BackgroundColor = NoteColorPalette.CardBackground(hex),
+                TextColor = NoteColorPalette.CardText,
+                Margin = new Thickness(0, 0, 6, 6)
+            };
+            swatch.Clicked += async (_, _) => await SetColorAsync(hex);
+            ColorRow.Children.Add(swatch);
+        }
+        AlarmLabel.Text = _note!.AlarmAtUtc is { } utc
+            ? "Alarm am " + DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime().ToString("dd.MM.yyyy HH:mm")
+            : "Kein Alarm gesetzt";
+        RemoveAlarmButton.IsVisible = _note.AlarmAtUtc is not null;
+        LeaveButton.IsVisible = !IsOwner;
+        DeleteButton.IsVisible = IsOwner && _note.Id != Guid.Empty;
+    }
+
+    private async Task SetColorAsync(string hex)
+    {
+        _note!.Color = hex;
+        ApplyColors();
+        ShowOptionState();
+        await SaveNowAsync();
+    }
+
+    private async void OnFlagsToggled(object? sender, ToggledEventArgs e)
+    {
+        if (_loading || _note is null)
+            return;
+        try
+        {
+            if (_note.Id == Guid.Empty)
+                await SaveNowAsync();
+            var saved = await _sync.SetNoteFlagsAsync(_note.Id, PinSwitch.IsToggled, ArchiveSwitch.IsToggled);
+            _note.IsPinned = saved.IsPinned;
+            _note.IsArchived = saved.IsArchived;
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("Fehler", "Änderung fehlgeschlagen: " + ex.Message, "OK");
+        }
+    }
+
+    /// <summary>Contacts and groups to share with, each on or off; owner only.</summary>
+    private async Task LoadShareTargetsAsync()
+    {
+        ShareTargetsLayout.Children.Clear();
+        try
+        {
+            var targets = (await _hub.GetShareTargetsAsync()).Targets;
+            if (targets.Count == 0)
+                ShareTargetsLayout.Children.Add(new Label { Text = "Noch keine Kontakte oder Gruppen.", TextColor = Colors.Gray });
+            foreach (var target in targets)
+            {
+                var box = new CheckBox { IsChecked = _note!.Recipients.Any(r => SameTarget(r, target)) };
+                box.CheckedChanged += async (_, e) => await SetSharedAsync(target, e.Value);
+                ShareTargetsLayout.Children.Add(new HorizontalStackLayout
+                {
+                    Children = { box, new Label { Text = (target.Art == "group" ? "👥 " : "") + target.Anzeige, VerticalOptions = LayoutOptions.Center } }
+                });
+            }
+        }
+        catch (Exception ex)
+        {
+            ShareTargetsLayout.Children.Add(new Label { Text = "Nicht abrufbar: " + ex.Message, TextColor = Colors.Gray });
+        }
+    }
+
+    private static bool SameTarget(RecipientDto a, RecipientDto b) =>
+        a.Art == b.Art && string.Equals(a.Kennung, b.Kennung, StringComparison.OrdinalIgnoreCase);
+
+    private async Task SetSharedAsync(RecipientDto target, bool shared)
+    {
+        _note!.Recipients.RemoveAll(r => SameTarget(r, target));
+        if (shared)
+            _note.Recipients.Add(target);
+        await SaveNowAsync();
+    }
+
+    private async void OnSetAlarmClicked(object? sender, EventArgs e)
+    {
+        var local = (AlarmDatePicker.Date ?? DateTime.Today).Date + (AlarmTimePicker.Time ?? TimeSpan.Zero);
+        _note!.AlarmAtUtc = DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime();
+        ShowOptionState();
+        await SaveNowAsync();
+    }
+
+    private async void OnRemoveAlarmClicked(object? sender, EventArgs e)
+    {
+        _note!.AlarmAtUtc = null;
+        ShowOptionState();
+        await SaveNowAsync();
+    }
+
+    private async void OnLeaveClicked(object? sender, EventArgs e)
+    {
+        if (!await DisplayAlertAsync("Zusammenarbeit verlassen",
+                $"„{Title}\" verlassen? Die Notiz verschwindet dann von deinen Geräten.", "Verlassen", "Abbrechen"))
+            return;
+        try
+        {
+            if (!await _hub.LeaveCollaborationAsync(_note!.Id))
+            {
+                await DisplayAlertAsync("Zusammenarbeit verlassen", "Das hat der Server abgelehnt.", "OK");
+                return;
+            }
+            await CloseAsync();
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("Fehler", "Verlassen fehlgeschlagen: " + ex.Message, "OK");
+        }
+    }
+
+    private async void OnDeleteClicked(object? sender, EventArgs e)
+    {
+        if (!await DisplayAlertAsync("Notiz löschen",
+                $"„{Title}\" löschen? Sie liegt danach 30 Tage im Papierkorb.", "Löschen", "Abbrechen"))
+            return;
+        try
+        {
+            await _sync.DeleteNoteAsync(_note!.Id);
+            await CloseAsync();
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("Fehler", "Löschen fehlgeschlagen: " + ex.Message, "OK");
+        }
+    }
+
+    /// <summary>After leaving or deleting: nothing more to save; the window closes, or the route goes back.</summary>
+    private async Task CloseAsync()
+    {
+        _saveDelay?.Cancel();
+        _dirty = false;
+        if (IsWindowMode)
+        {
+            if (Window is { } window && Application.Current?.Windows.Contains(window) == true)
+                Application.Current.CloseWindow(window);
+            return;
+        }
+        await Shell.Current.GoToAsync("..");
+    }
 }

@@ -28,7 +28,17 @@ public class NoteListItem
     public bool IsPinned => OriginalNote.IsPinned;
     public bool IsArchived => OriginalNote.IsArchived;
 
-    public string Preview => OriginalNote.Text.Trim();
+    /// <summary>The text without its done checklist lines, which show as a sum ("3 erledigt").</summary>
+    public string Preview
+    {
+        get
+        {
+            var lines = OriginalNote.Text.Split('\n');
+            var done = lines.Count(Checklist.IsDoneLine);
+            var open = string.Join('\n', lines.Where(l => !Checklist.IsDoneLine(l))).Trim();
+            return done == 0 ? open : (open + $"\n{done} erledigt").Trim();
+        }
+    }
     public string Marks { get; }
     public string Meta { get; }
 
