@@ -161,6 +161,9 @@ public partial class NoteEditPage : ContentPage
             Title = string.IsNullOrWhiteSpace(_note.Title) ? "Neue Notiz" : _note.Title;
             if (WindowTitleBar is not null)
                 WindowTitleBar.Title = Title;
+            // A new note can now be deleted.
+            if (OptionsPanel.IsVisible)
+                ShowOptionState();
         }
         catch (Exception ex)
         {

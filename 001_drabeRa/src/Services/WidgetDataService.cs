@@ -18,6 +18,8 @@ public class WidgetDataService
     public const   string                FileName         = "widget-notes.json";
 
     private bool _writePending;
+    // A write that starts while another runs waits for it, so two never overwrite each other.
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
 
     public WidgetDataService(NotesSyncService sync, AuthService auth, AppLogService log)
     {
@@ -65,10 +67,18 @@ public class WidgetDataService
                 .ToList();
 
             string json = JsonSerializer.Serialize(notes);
-            // A failure on any path abandons the remaining paths; the catch only logs it.
-            foreach (string path in TargetPaths())
+            await _writeLock.WaitAsync();
+            try
             {
-                await File.WriteAllTextAsync(path, json);
+                // A failure on any path abandons the remaining paths; the catch only logs it.
+                foreach (string path in TargetPaths())
+                {
+                    await File.WriteAllTextAsync(path, json);
+                }
+            }
+            finally
+            {
+                _writeLock.Release();
             }
         }
         catch (Exception ex)
