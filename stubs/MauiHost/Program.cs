@@ -40,9 +40,12 @@ while (true)
             Console.WriteLine($"  {i + 1}) {dialog.Choices[i]}");
         Console.Write("? ");
         var reply = Console.ReadLine() ?? "";
-        dialog.Answer.SetResult(int.TryParse(reply, out var n) && n >= 1 && n <= dialog.Choices.Length && dialog.Choices.Length > 0
-            ? dialog.Choices[n - 1]
-            : dialog.Choices.Length > 0 ? dialog.Choices.FirstOrDefault(c => c == reply) ?? dialog.Choices[^1] : reply);
+        // A prompt takes the text; a choice its number or text, anything else the last choice (cancel).
+        dialog.Answer.SetResult(
+            dialog.Choices.Length == 0 ? reply
+            : int.TryParse(reply, out var n) && n >= 1 && n <= dialog.Choices.Length ? dialog.Choices[n - 1]
+            : dialog.Choices.Contains(reply) ? reply
+            : dialog.Choices[^1]);
         continue;
     }
     Console.WriteLine(await host.Ui.InvokeAsync(() => Task.FromResult(Screen.Render(host))));

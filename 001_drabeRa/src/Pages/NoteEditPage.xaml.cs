@@ -67,7 +67,7 @@ public partial class NoteEditPage : ContentPage
         TextEditor.Text = _note.Text;
         _loading = false;
         _dirty = false;
-        Title = string.IsNullOrWhiteSpace(_note.Title) ? "Neue Notiz" : _note.Title;
+        ShowTitle();
         ApplyColors();
     }
 
@@ -158,9 +158,7 @@ public partial class NoteEditPage : ContentPage
             _note.Text = TextEditor.Text ?? "";
             var saved = await _sync.SaveNoteAsync(_note);
             _note.Id = saved.Id;
-            Title = string.IsNullOrWhiteSpace(_note.Title) ? "Neue Notiz" : _note.Title;
-            if (WindowTitleBar is not null)
-                WindowTitleBar.Title = Title;
+            ShowTitle();
             // A new note can now be deleted.
             if (OptionsPanel.IsVisible)
                 ShowOptionState();
@@ -176,6 +174,17 @@ public partial class NoteEditPage : ContentPage
             _saveLock.Release();
         }
     }
+
+    private void ShowTitle()
+    {
+        Title = string.IsNullOrWhiteSpace(_note?.Title) ? "Neue Notiz" : _note.Title;
+        if (WindowTitleBar is not null)
+            WindowTitleBar.Title = Title;
+    }
+
+    /// <summary>The note's alarm in local time, as the options show and pick it.</summary>
+    private DateTime? LocalAlarm =>
+        _note?.AlarmAtUtc is { } utc ? DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime() : null;
 
     private void ApplyColors()
     {
@@ -232,7 +241,7 @@ public partial class NoteEditPage : ContentPage
         _loading = true;
         PinSwitch.IsToggled = _note.IsPinned;
         ArchiveSwitch.IsToggled = _note.IsArchived;
-        var alarm = _note.AlarmAtUtc is { } utc ? DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime() : DateTime.Now.AddHours(1);
+        var alarm = LocalAlarm ?? DateTime.Now.AddHours(1);
         AlarmDatePicker.Date = alarm.Date;
         AlarmTimePicker.Time = new TimeSpan(alarm.Hour, alarm.Minute, 0);
         _loading = false;
@@ -262,10 +271,8 @@ public partial class NoteEditPage : ContentPage
             swatch.Clicked += async (_, _) => await SetColorAsync(hex);
             ColorRow.Children.Add(swatch);
         }
-        AlarmLabel.Text = _note!.AlarmAtUtc is { } utc
-            ? "Alarm am " + DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime().ToString("dd.MM.yyyy HH:mm")
-            : "Kein Alarm gesetzt";
-        RemoveAlarmButton.IsVisible = _note.AlarmAtUtc is not null;
+        AlarmLabel.Text = LocalAlarm is { } alarm ? "Alarm am " + alarm.ToString("dd.MM.yyyy HH:mm") : "Kein Alarm gesetzt";
+        RemoveAlarmButton.IsVisible = LocalAlarm is not null;
         LeaveButton.IsVisible = !IsOwner;
         DeleteButton.IsVisible = IsOwner && _note.Id != Guid.Empty;
     }
