@@ -146,9 +146,10 @@ public class StickiesHub(Store store) : Hub
             if (note is null || note.Recipients.RemoveAll(r => r.Art != "group" && r.Kennung.Equals(Caller, StringComparison.OrdinalIgnoreCase)) == 0)
                 return false;
             note.Flags.Remove(Caller);
-            pushes.Add(store.Viewers(note).Contains(Caller)
-                ? new Push(Caller, "NoteUpdated", store.ToDto(note, Caller))
-                : new Push(Caller, "NoteDeleted", noteId));
+            var viewers = store.Viewers(note);
+            pushes.AddRange(viewers.Select(user => new Push(user, "NoteUpdated", store.ToDto(note, user))));
+            if (!viewers.Contains(Caller))
+                pushes.Add(new Push(Caller, "NoteDeleted", noteId));
             pushes.Add(new Push(note.OwnerId, "CollaborationEnded", new CollaborationEndedDto
             {
                 NoteId = noteId, NoteTitle = note.Title, LeftUsername = Caller, CreatedAtUtc = DateTime.UtcNow

@@ -280,6 +280,14 @@ public class JobTests(ServerFixture server)
         await app.Until(() => pushes.Contains("NoteUpdated Geteilt"), "Ben sieht die Notiz");
         Assert.False(await app.Ui(() => app.Shows("Zusammenarbeit verlassen")));
 
+        // Ben leaves while the note is open: Anna's copy no longer names him, so her next edit does not reach him.
+        var geteilt = server.Note(n => n.Title == "Geteilt")!;
+        Assert.True(await ben.InvokeAsync<bool>("LeaveCollaboration", geteilt.Id));
+        await app.Until(() => app.Get<NotesSyncService>().Notes.Single(n => n.Id == geteilt.Id).Recipients.Count == 0, "Ben ist raus");
+        await app.Type("TitleEntry", "Ohne Ben");
+        await app.Until(() => server.Note(n => n.Id == geteilt.Id)!.Title == "Ohne Ben", "gespeichert");
+        Assert.Empty(server.Note(n => n.Id == geteilt.Id)!.Recipients);
+
         await ben.InvokeAsync<NoteDto>("SaveNote", new NoteDto { Title = "Von Ben", Recipients = [new() { Kennung = "anna10b" }] });
         await app.Ui(() => Shell.Current.GoToAsync(".."));
         await app.Until(() => app.Tiles().Any(t => t.Title == "Von Ben"), "Bens Notiz");
@@ -291,6 +299,7 @@ public class JobTests(ServerFixture server)
         await app.Tap("Zusammenarbeit verlassen");
         await app.UntilPage<NotesListPage>();
         await app.Until(() => pushes.Contains("CollaborationEnded anna10b") && app.Tiles().All(t => t.Title != "Von Ben"), "verlassen");
+        Assert.Equal("", await app.Ui(() => app.Tiles().Single(t => t.Title == "Ohne Ben").Marks));
     }
 
     [Fact]
@@ -315,6 +324,11 @@ public class JobTests(ServerFixture server)
         await app.Ui(() => Center.Tap(Center.Delivered.First(r => r.ReturningData == id)));
         await app.UntilPage<NoteEditPage>();
         Assert.Equal("Von Ben", await app.Ui(() => app.Page.FindByName<Entry>("TitleEntry").Text));
+        note.Text = "Neu von Ben";
+        await ben.InvokeAsync<NoteDto>("SaveNote", note);
+        await app.Until(() => app.Page.FindByName<Editor>("TextEditor").Text == "Neu von Ben", "offene Notiz live");
+        await ben.InvokeAsync("DeleteNote", note.Id);
+        await app.UntilPage<NotesListPage>();
 
         var own = await app.Get<NotesSyncService>().SaveNoteAsync(new NoteDto { Title = "Von Anna", Recipients = [new() { Kennung = "ben11" }] });
         Assert.True(await ben.InvokeAsync<bool>("LeaveCollaboration", own.Id));

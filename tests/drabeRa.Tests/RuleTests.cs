@@ -78,8 +78,8 @@ public class RuleTests(ServerFixture server)
         await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles()[0]);
         await app.UntilPage<NoteEditPage>();
 
-        note.Recipients = [];
-        await ben.InvokeAsync<NoteDto>("SaveNote", note);
+        // Taken away on the server with no push reaching the app, as while it was offline.
+        lock (server.Store.Lock) server.Store.Notes[note.Id].Recipients.Clear();
         await app.Type("TextEditor", "neu");
         await app.Until(() => app.Get<AppLogService>().Entries.Any(e => e.Message.StartsWith("Speichern fehlgeschlagen")), "Speichern abgelehnt");
         Assert.Equal("alt", server.Note(n => n.Id == note.Id)!.Text);

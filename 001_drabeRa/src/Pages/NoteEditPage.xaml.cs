@@ -27,6 +27,7 @@ public partial class NoteEditPage : ContentPage
     private NoteDto? _note;
     private bool _loading;
     private bool _dirty;
+    private bool _closing;
 
     public NoteEditPage(NotesSyncService sync, SettingsService settings, AppLogService log, AuthService auth,
         StickiesHubService hub, NoteWindowService noteWindows)
@@ -77,13 +78,42 @@ public partial class NoteEditPage : ContentPage
         // On the Shell route the list hands the note over through the sync service.
         if (!IsWindowMode && _note is null && _sync.CurrentNote is { } note)
             LoadNote(note);
+        // While shown the page follows its note's pushes; a closed page no longer listens.
+        _hub.NoteUpdated += OnNoteUpdated;
+        _hub.NoteDeleted += OnNoteDeleted;
     }
 
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
+        _hub.NoteUpdated -= OnNoteUpdated;
+        _hub.NoteDeleted -= OnNoteDeleted;
         _saveDelay?.Cancel();
         _ = SaveAsync();
+    }
+
+    /// <summary>
+    /// Another device's or user's edit of the note shown becomes the page's copy, unless typing
+    /// waits to be saved (that wins). The page's own save echo shows nothing new and is left alone.
+    /// </summary>
+    private void OnNoteUpdated(NoteDto pushed)
+    {
+        if (_note is null || pushed.Id != _note.Id || _dirty || Shown(pushed) == Shown(_note))
+            return;
+        LoadNote(pushed);
+    }
+
+    private static string Shown(NoteDto note) => JsonSerializer.Serialize(new
+    {
+        note.Title, note.Text, note.Color, note.IsPinned, note.IsArchived, note.AlarmAtUtc,
+        Recipients = note.Recipients.Select(r => r.Art + ":" + r.Kennung.ToLowerInvariant())
+    });
+
+    /// <summary>The note deleted elsewhere: the Shell route goes back; note windows are closed by NoteWindowService.</summary>
+    private void OnNoteDeleted(Guid noteId)
+    {
+        if (!IsWindowMode && noteId == CurrentNoteId)
+            _ = CloseAsync();
     }
 
     private void OnContentChanged(object? sender, TextChangedEventArgs e)
@@ -393,6 +423,10 @@ public partial class NoteEditPage : ContentPage
     /// <summary>After leaving or deleting: nothing more to save; the window closes, or the route goes back.</summary>
     private async Task CloseAsync()
     {
+        // Once: the note's own NoteDeleted push can arrive before or after the call returns.
+        if (_closing)
+            return;
+        _closing = true;
         _saveDelay?.Cancel();
         _dirty = false;
         if (IsWindowMode)
