@@ -136,10 +136,13 @@ public class RuleTests(ServerFixture server)
             change(editor);
             return editor.Text;
         });
-        // "o " inside a line, Enter in the middle of a box line and the caret beside no box change nothing.
+        // "o " inside a line, Enter in the middle of a box line, the caret beside no box and the caret
+        // after a box whose space was deleted change nothing.
         Assert.Equal("Foto ab", await app.Ui(() => Typed("Foto ab")));
         await Edit(e => e.Text = "☐ AB");
         Assert.Equal("☐ A\nB", await Edit(e => e.Text = "☐ A\nB"));
+        await Edit(e => { e.Text = "☐ Milch"; e.CursorPosition = 2; });
+        Assert.Equal("☐Milch", await Edit(e => { e.Text = "☐Milch"; e.CursorPosition = 1; }));
         await Edit(e => e.Text = "☐ A\n☐ B\n☐ C\nText");
         Assert.Equal("☐ A\n☐ B\n☐ C\nText", await Edit(e => e.CursorPosition = 3));
 

@@ -65,7 +65,7 @@ public static class Checklist
         return string.Join('\n', result);
     }
 
-    public static bool IsDoneLine(string line) => line.Length > 0 && line[0] == Done;
+    public static bool IsDoneLine(string line) => line.Length > 1 && line[0] == Done && line[1] == ' ';
 
-    private static bool IsBoxLine(string line) => line.Length > 0 && (line[0] == Open || line[0] == Done);
+    private static bool IsBoxLine(string line) => line.Length > 1 && (line[0] == Open || line[0] == Done) && line[1] == ' ';
 }
