@@ -124,10 +124,16 @@ public class JobTests(ServerFixture server)
         await app.Until(() => Titles().SequenceEqual(["Apfel", "Banane", "Zitrone"]), "Suche, meine zuerst nach Titel");
         Assert.Equal("Treffer: 3 von 4 | geteilt 1 (von anderen 1) | mit Alarm 0 | angepinnt 1", await app.Text("StatusBarLabel"));
 
-        settings.KachelGroesse = KachelGroesse.Klein;
         await app.Tap("✕");
         await app.Ui(() => app.Page.Layout(new Rect(0, 0, 1000, 800)));
-        Assert.Equal(5, await app.Ui(() => app.Page.FindByName<GridItemsLayout>("NotesGridLayout").Span));
+        Task<int> Span() => app.Ui(() => app.Page.FindByName<GridItemsLayout>("NotesGridLayout").Span);
+        Assert.Equal(3, await Span());
+        await app.Tap("Einstellungen");
+        await app.UntilPage<SettingsPage>();
+        settings.KachelGroesse = KachelGroesse.Klein;
+        await app.Ui(() => Shell.Current.GoToAsync(".."));
+        await app.UntilPage<NotesListPage>();
+        Assert.Equal(4, await Span());
         Assert.Equal(5, await app.Ui(() => app.Page.Resources["KachelTextzeilen"]));
     }
 

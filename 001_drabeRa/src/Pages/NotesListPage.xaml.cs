@@ -119,6 +119,9 @@ public partial class NotesListPage : ContentPage
 		// arrives later through CollectionChanged.
 		_sync.RefreshAsync();
 		RefreshList();
+		// The tile size may have changed in the settings: work out the span again for the size
+		// the page already has.
+		if (Width > 0) OnSizeAllocated(Width, Height);
 		_notificationNav.TryOpenPendingNoteAsync();
 	}
 
