@@ -193,11 +193,18 @@ public static class Screen
     /// <summary>Button or context-menu entry with the given text in list item n (1-based).</summary>
     public static object ItemControl(Page page, int n, string text)
     {
-        var list = All(((ContentPage)page).Content).OfType<CollectionView>().First();
-        var view = ItemView(list, ((System.Collections.IEnumerable)list.ItemsSource).Cast<object>().ElementAt(n - 1));
+        var (list, listItem) = ListItem(page, n);
+        var view = ItemView(list, listItem);
         return All(view).OfType<Button>().FirstOrDefault(b => b.Text == text)
             ?? (object?)All(view).Select(FlyoutBase.GetContextFlyout).OfType<MenuFlyout>().SelectMany(m => m).OfType<MenuFlyoutItem>().FirstOrDefault(m => m.Text == text)
             ?? throw new InvalidOperationException($"\"{text}\" gibt es in Eintrag {n} nicht.");
+    }
+
+    /// <summary>The page's list and its item n (1-based).</summary>
+    private static (CollectionView List, object Item) ListItem(Page page, int n)
+    {
+        var list = All(((ContentPage)page).Content).OfType<CollectionView>().First();
+        return (list, ((System.Collections.IEnumerable)list.ItemsSource).Cast<object>().ElementAt(n - 1));
     }
 
     public static string Run(HostPlatform host, string line)
@@ -243,8 +250,8 @@ public static class Screen
                 }
                 return "";
             case "pick":
-                var list = All(((ContentPage)page).Content).OfType<CollectionView>().First();
-                list.SelectedItem = ((System.Collections.IEnumerable)list.ItemsSource).Cast<object>().ElementAt(int.Parse(rest) - 1);
+                var (list, picked) = ListItem(page, int.Parse(rest));
+                list.SelectedItem = picked;
                 return "";
             case "item":
                 var item = rest.Split(' ', 2);

@@ -25,8 +25,7 @@ public static class AuthEndpoints
             if (!store.AddAccount(account))
                 return Results.Conflict(Fail("Diesen Benutzernamen gibt es schon."));
             SendCode(account, mail, activation: true);
-            return Results.Ok(new AuthResponse { Success = true, Username = username, NeedsActivation = true,
-                Error = $"Wir haben dir einen Code an {account.Email} geschickt. Er gilt 30 Minuten." });
+            return Results.Ok(new AuthResponse { Success = true, Username = username, NeedsActivation = true, Error = CodeSent(account) });
         });
 
         app.MapPost("api/auth/login", (LoginRequest request, Store store, TokenService tokens) =>
@@ -64,8 +63,7 @@ public static class AuthEndpoints
             if (account is null || string.IsNullOrWhiteSpace(account.Email))
                 return Results.Ok(Fail("Für diesen Benutzer ist keine E-Mail-Adresse hinterlegt."));
             SendCode(account, mail, activation: false);
-            return Results.Ok(new AuthResponse { Success = true, Username = account.Username,
-                Error = $"Wir haben dir einen Code an {account.Email} geschickt. Er gilt 30 Minuten." });
+            return Results.Ok(new AuthResponse { Success = true, Username = account.Username, Error = CodeSent(account) });
         });
 
         app.MapPost("api/auth/passwort-neu", (PasswordResetRequest request, Store store) =>
@@ -79,6 +77,8 @@ public static class AuthEndpoints
     }
 
     private static AuthResponse Fail(string error) => new() { Success = false, Error = error };
+
+    private static string CodeSent(Account account) => $"Wir haben dir einen Code an {account.Email} geschickt. Er gilt 30 Minuten.";
 
     private static AuthResponse SignedIn(Account account, TokenService tokens) => new()
     {

@@ -74,7 +74,7 @@ public class StickiesHub(Store store) : Hub
             note.AlarmAtUtc = dto.AlarmAtUtc;
             note.UpdatedAt = now;
             var after = store.Viewers(note);
-            pushes.AddRange(after.Select(user => new Push(user, "NoteUpdated", store.ToDto(note, user))));
+            pushes.AddRange(Updated(note, after));
             pushes.AddRange(before.Except(after).Select(user => new Push(user, "NoteDeleted", note.Id)));
             result = store.ToDto(note, Caller);
         }
@@ -121,7 +121,7 @@ public class StickiesHub(Store store) : Hub
             if (!store.Notes.TryGetValue(noteId, out var note) || note.OwnerId != Caller || note.DeletedAtUtc is null)
                 return false;
             note.DeletedAtUtc = null;
-            pushes.AddRange(store.Viewers(note).Select(user => new Push(user, "NoteUpdated", store.ToDto(note, user))));
+            pushes.AddRange(Updated(note, store.Viewers(note)));
         }
         await PushAsync(pushes);
         return true;
@@ -147,7 +147,7 @@ public class StickiesHub(Store store) : Hub
                 return false;
             note.Flags.Remove(Caller);
             var viewers = store.Viewers(note);
-            pushes.AddRange(viewers.Select(user => new Push(user, "NoteUpdated", store.ToDto(note, user))));
+            pushes.AddRange(Updated(note, viewers));
             if (!viewers.Contains(Caller))
                 pushes.Add(new Push(Caller, "NoteDeleted", noteId));
             pushes.Add(new Push(note.OwnerId, "CollaborationEnded", new CollaborationEndedDto
@@ -338,6 +338,10 @@ public class StickiesHub(Store store) : Hub
 
     private StoredNote? SeenNote(Guid noteId) =>
         store.Notes.TryGetValue(noteId, out var note) && store.Viewers(note).Contains(Caller) ? note : null;
+
+    /// <summary>NoteUpdated for each of these users, with their own flags.</summary>
+    private IEnumerable<Push> Updated(StoredNote note, IEnumerable<string> users) =>
+        users.Select(user => new Push(user, "NoteUpdated", store.ToDto(note, user)));
 
     private IEnumerable<Group> MyGroups() => store.Groups.Values.Where(g => g.Members.Contains(Caller));
 

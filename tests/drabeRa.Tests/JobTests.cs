@@ -158,13 +158,13 @@ public class JobTests(ServerFixture server)
         await app.Tap("ModeMenuButton");
         await app.Until(() => app.Tiles().Count == 2, "Papierkorb");
         app.Answers.Enqueue("Wiederherstellen");
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles().First(t => t.Title == "Zurück"));
+        await app.Pick("Zurück");
         await app.Until(() => app.Tiles().Select(t => t.Title).SequenceEqual(["Weg"]), "wiederhergestellt");
         Assert.Null(server.Note(n => n.Id == restored.Id)!.DeletedAtUtc);
 
         app.Answers.Enqueue("Endgültig löschen");
         app.Answers.Enqueue("Löschen");
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles()[0]);
+        await app.Pick();
         await app.Until(() => app.Tiles().Count == 0, "endgültig gelöscht");
         Assert.Null(server.Note(n => n.Id == purged.Id));
     }
@@ -197,7 +197,7 @@ public class JobTests(ServerFixture server)
 
         await app.Ui(() => Shell.Current.GoToAsync(".."));
         await app.Until(() => app.Tiles() is [{ Title: "Einkauf" }], "in der Liste");
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles()[0]);
+        await app.Pick();
         await app.UntilPage<NoteEditPage>();
         Assert.Equal("Milch", await app.Ui(() => app.Page.FindByName<Editor>("TextEditor").Text));
         await app.Type("TextEditor", "Milch, Brot");
@@ -228,7 +228,7 @@ public class JobTests(ServerFixture server)
         Assert.False(app.Get<NoteWindowService>().IsOnTop(page.CurrentNoteId));
 
         await app.Until(() => app.Tiles().Count == 1, "in der Liste");
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles()[0]);
+        await app.Pick();
         await app.Until(() => app.Host.App.Windows.Count == 2, "wieder geöffnet");
         Assert.Equal((300, 200, 500, 600), (app.Host.App.Windows[1].X, app.Host.App.Windows[1].Y, app.Host.App.Windows[1].Width, app.Host.App.Windows[1].Height));
     }
@@ -297,7 +297,7 @@ public class JobTests(ServerFixture server)
         await ben.InvokeAsync<NoteDto>("SaveNote", new NoteDto { Title = "Von Ben", Recipients = [new() { Kennung = "anna10b" }] });
         await app.Ui(() => Shell.Current.GoToAsync(".."));
         await app.Until(() => app.Tiles().Any(t => t.Title == "Von Ben"), "Bens Notiz");
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles().First(t => t.Title == "Von Ben"));
+        await app.Pick("Von Ben");
         await app.UntilPage<NoteEditPage>();
         await app.Tap("…");
         Assert.False(await app.Ui(() => app.Shows("Notiz löschen") || app.Shows("Teilen mit")));

@@ -75,7 +75,7 @@ public class RuleTests(ServerFixture server)
         await using var app = await SignedInAsync(server, "anna-r4");
         var note = await ben.InvokeAsync<NoteDto>("SaveNote", new NoteDto { Title = "Bens", Text = "alt", Recipients = [new() { Kennung = "anna-r4" }] });
         await app.Until(() => app.Tiles().Count == 1, "geteilt");
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles()[0]);
+        await app.Pick();
         await app.UntilPage<NoteEditPage>();
 
         // Taken away on the server with no push reaching the app, as while it was offline.
@@ -108,7 +108,7 @@ public class RuleTests(ServerFixture server)
         await app.Until(() => scheduled.Scheduled.Any(r => r.ReturningData == ahead.Id.ToString()), "künftiger Alarm geplant");
         Assert.DoesNotContain(scheduled.Scheduled.Concat(scheduled.Delivered), r => r.ReturningData == past.Id.ToString());
 
-        await app.Ui(() => app.Page.FindByName<CollectionView>("NotesList").SelectedItem = app.Tiles().First(t => t.Title == "Kommt"));
+        await app.Pick("Kommt");
         await app.UntilPage<NoteEditPage>();
         await app.Tap("…");
         await app.Tap("Alarm entfernen");

@@ -164,6 +164,10 @@ public sealed class TestApp : IAsyncDisposable
 
     public List<NoteListItem> Tiles() => (List<NoteListItem>?)((NotesListPage)Page).FindByName<CollectionView>("NotesList").ItemsSource ?? [];
 
+    /// <summary>Taps the list's tile with that title, or the first one.</summary>
+    public Task Pick(string? title = null) =>
+        Ui(() => ((NotesListPage)Page).FindByName<CollectionView>("NotesList").SelectedItem = Tiles().First(t => title is null || t.Title == title));
+
     /// <summary>Signs in through the login page as a user made on the server.</summary>
     public async Task SignInAsync(ServerFixture server, string username, bool stay = false)
     {

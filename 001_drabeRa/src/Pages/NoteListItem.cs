@@ -12,11 +12,9 @@ public class NoteListItem
     public NoteListItem(NoteDto note, string currentUsername, NotesListMode mode)
     {
         OriginalNote = note;
-        var shared = note.Coworkers.Count > 0
-            || !string.Equals(note.OwnerId, currentUsername, StringComparison.OrdinalIgnoreCase);
-        Marks = (note.IsPinned ? "📌" : "") + (note.AlarmAtUtc.HasValue ? "⏰" : "") + (shared ? "👥" : "");
-        Meta = note.UpdatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm")
-            + (string.Equals(note.OwnerId, currentUsername, StringComparison.OrdinalIgnoreCase) ? "" : " · von " + note.OwnerId);
+        var mine = string.Equals(note.OwnerId, currentUsername, StringComparison.OrdinalIgnoreCase);
+        Marks = (note.IsPinned ? "📌" : "") + (note.AlarmAtUtc.HasValue ? "⏰" : "") + (note.Coworkers.Count > 0 || !mine ? "👥" : "");
+        Meta = note.UpdatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm") + (mine ? "" : " · von " + note.OwnerId);
         (PrimaryActionText, SecondaryActionText) = mode == NotesListMode.Trash
             ? ("Wiederherstellen", "Endgültig löschen")
             : (note.IsPinned ? "Lösen" : "Anpinnen", note.IsArchived ? "Aus dem Archiv holen" : "Archivieren");
