@@ -97,13 +97,16 @@ public sealed class HostPlatform
 
     /// <summary>
     /// What the platform's Shell renderer does: builds the current root page, gives it a handler,
-    /// sends Appearing to it and Disappearing to the page left.
+    /// sends Appearing to it and Disappearing to the page left. A note window's page appears and
+    /// disappears with its window, as Window itself sends it.
     /// </summary>
     private void ShowCurrentPage()
     {
         if (Shell.Current?.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
             content.GetOrCreateContent();
-        var current = CurrentPage;
+        if (CurrentPage is { } front)
+            front.Handler ??= Handler(new HostViewHandler());
+        var current = Shell.Current?.CurrentPage;
         foreach (var left in _shown.Where(p => p != current).ToList())
         {
             left.SendDisappearing();
@@ -111,7 +114,6 @@ public sealed class HostPlatform
         }
         if (current is null)
             return;
-        current.Handler ??= Handler(new HostViewHandler());
         _shown.Add(current);
         current.SendAppearing();
     }
