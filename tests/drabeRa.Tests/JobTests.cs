@@ -155,18 +155,34 @@ public class JobTests(ServerFixture server)
         await app.Until(() => app.Tiles().Select(t => t.Title).SequenceEqual(["Alt"]), "Archiv");
 
         app.Answers.Enqueue("Papierkorb");
-        await app.Tap("ModeMenuButton");
+        // Until the trash arrives, no tile of the view before is left to tap.
+        Assert.Empty(await app.Ui(() => { Screen.Tap(Screen.Find(app.Page, "ModeMenuButton")); return app.Tiles(); }));
         await app.Until(() => app.Tiles().Count == 2, "Papierkorb");
         app.Answers.Enqueue("Wiederherstellen");
         await app.Pick("Zurück");
         await app.Until(() => app.Tiles().Select(t => t.Title).SequenceEqual(["Weg"]), "wiederhergestellt");
         Assert.Null(server.Note(n => n.Id == restored.Id)!.DeletedAtUtc);
 
+        // Signed out and in as another user, the trash view shows that user's trash.
+        var (ben, _) = await server.OtherUserAsync("ben07");
+        var bens = await ben.InvokeAsync<NoteDto>("SaveNote", new NoteDto { Title = "Bens" });
+        await ben.InvokeAsync("DeleteNote", bens.Id);
+        await app.Tap("Einstellungen");
+        await app.UntilPage<SettingsPage>();
+        app.Answers.Enqueue("Ja");
+        await app.Tap("Abmelden");
+        await app.UntilPage<LoginPage>();
+        await app.Type("UsernameEntry", "ben07");
+        await app.Type("PasswordEntry", "geheim123");
+        await app.Tap("Anmelden");
+        await app.UntilPage<NotesListPage>();
+        await app.Until(() => app.Tiles() is [{ Title: "Bens" }], "Bens Papierkorb");
+
         app.Answers.Enqueue("Endgültig löschen");
         app.Answers.Enqueue("Löschen");
         await app.Pick();
         await app.Until(() => app.Tiles().Count == 0, "endgültig gelöscht");
-        Assert.Null(server.Note(n => n.Id == purged.Id));
+        Assert.Null(server.Note(n => n.Id == bens.Id));
     }
 
     [Fact]
@@ -374,6 +390,10 @@ public class JobTests(ServerFixture server)
         app.Answers.Enqueue("neu@example.org");
         await app.Tap("EmailValue");
         await app.Until(() => server.Store.Accounts["anna12"].Email == "neu@example.org", "E-Mail geändert");
+        // The connection drops while the prompt is open: the change fails with a message.
+        app.Host.Prompt = async (_, _) => { await app.Get<StickiesHubService>().DisconnectAsync(); return "anna12@example.org"; };
+        await app.Tap("EmailValue");
+        await app.Until(() => app.Dialogs.Contains("E-Mail-Adresse: Nicht geändert: Nicht mit Server verbunden"), "Fehler gezeigt");
 
         await app.Ui(() => app.Page.FindByName<Switch>("AutoLoginSwitch").IsToggled = false);
         await app.Until(() => settings.GetTokenAsync().Result == "", "Token verworfen");

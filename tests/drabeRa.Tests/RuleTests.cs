@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text;
 using drabeRa.Pages;
 using drabeRa.Services;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
 using Plugin.LocalNotification;
 using quateBex;
@@ -40,6 +41,16 @@ public class RuleTests(ServerFixture server)
         await app.Tap("Anmelden");
         await app.Until(() => app.Shows("ActivationCodeEntry"), "Aktivierungsschritt");
         Assert.False(app.Get<AuthService>().IsLoggedIn);
+    }
+
+    [Fact]
+    public async Task PasswordResetRequest_ConfirmedWithoutHint_IsNoFailure()
+    {
+        await using var other = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        other.MapPost("api/auth/passwort-vergessen", () => new AuthResponse { Success = true });
+        await other.StartAsync();
+        await using var app = await TestApp.StartAsync(server, preferences: $$"""{"server_url":"{{other.Urls.First()}}"}""");
+        Assert.Null(await app.Get<AuthService>().RequestPasswordResetAsync("anna"));
     }
 
     [Theory]

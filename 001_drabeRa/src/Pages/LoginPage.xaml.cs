@@ -257,11 +257,11 @@ public partial class LoginPage : ContentPage
         // Password changed -- prefill it and log in right away.
         ResetPanel.IsVisible = false;
         ForgotPasswordButton.IsVisible = true;
+        UsernameEntry.Text = _pendingUsername;
         PasswordEntry.Text = newPassword;
         ErrorLabel.IsVisible = false;
-        // This reuses the normal login path with the new password now in PasswordEntry. The
-        // username still comes from UsernameEntry, not _pendingUsername, so editing that field
-        // after requesting the code logs in as a different user.
+        // This reuses the normal login path with the reset user and the new password now in the
+        // entries, even when the username field was edited after requesting the code.
         OnLoginClicked(sender, e);
     }
 

@@ -116,8 +116,10 @@ public partial class NotesListPage : ContentPage
 	{
 		base.OnAppearing();
 		// Neither call is awaited. RefreshList shows the cached notes at once, and the sync result
-		// arrives later through CollectionChanged.
+		// arrives later through CollectionChanged. The trash is fetched again the same way, as it
+		// may still hold another user's notes from before a sign-out.
 		_sync.RefreshAsync();
+		if (_mode == NotesListMode.Trash) _ = LoadTrashAsync();
 		RefreshList();
 		// The tile size may have changed in the settings: work out the span again for the size
 		// the page already has.
@@ -283,16 +285,23 @@ public partial class NotesListPage : ContentPage
 	{
 		_mode = mode;
 		UpdateModeButtons();
-		// The trash is not part of _sync.Notes, so it is fetched separately. The list is refreshed
-		// once the fetch finishes, and until then it still shows the previous trash contents.
-		if (mode == NotesListMode.Trash) { _ = LoadTrashAsync(); return; }
+		// The trash is not part of _sync.Notes, so it is fetched separately. The list shows the
+		// trash at once, empty until the fetch finishes, and is refreshed then.
+		if (mode == NotesListMode.Trash) _ = LoadTrashAsync();
 		RefreshList();
 	}
 
 	private async Task LoadTrashAsync()
 	{
+		// Earlier contents go at once, so no tile stands for a note that may no longer be in the trash.
+		_trashNotes = new();
 		try { _trashNotes = await _sync.GetDeletedNotesAsync(); }
-		catch (Exception ex) { _trashNotes = new(); _log.Warning("NotesListPage", "Papierkorb laden fehlgeschlagen: " + ex.Message); }
+		catch (Exception ex)
+		{
+			_trashNotes = new();
+			_log.Warning("NotesListPage", "Papierkorb laden fehlgeschlagen: " + ex.Message);
+			await DisplayAlertAsync("Fehler", "Papierkorb laden fehlgeschlagen: " + ex.Message, "OK");
+		}
 		RefreshList();
 	}
 

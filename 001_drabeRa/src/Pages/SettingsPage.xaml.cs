@@ -109,25 +109,33 @@ public partial class SettingsPage : ContentPage
             return;
         }
 
-        // An empty or unchanged entry after trimming counts as a cancel and sends nothing to the
-        // server.
-        var aktuell = await _hub.GetMyEmailAsync();
-        var eingabe = await DisplayPromptAsync(
-            "E-Mail-Adresse",
-            "Dorthin schicken wir den Code, wenn du dein Passwort vergisst.",
-            "OK",
-            "Cancel",
-            null,
-            120,
-            Keyboard.Email,
-            aktuell);
-        if (string.IsNullOrWhiteSpace(eingabe) || eingabe.Trim() == aktuell)
-            return;
+        try
+        {
+            // An empty or unchanged entry after trimming counts as a cancel and sends nothing to the
+            // server.
+            var aktuell = await _hub.GetMyEmailAsync();
+            var eingabe = await DisplayPromptAsync(
+                "E-Mail-Adresse",
+                "Dorthin schicken wir den Code, wenn du dein Passwort vergisst.",
+                "OK",
+                "Cancel",
+                null,
+                120,
+                Keyboard.Email,
+                aktuell);
+            if (string.IsNullOrWhiteSpace(eingabe) || eingabe.Trim() == aktuell)
+                return;
 
-        RedeemResultDto ergebnis = await _hub.SetMyEmailAsync(eingabe.Trim());
-        await DisplayAlertAsync("E-Mail-Adresse", ergebnis.Message, "OK");
-        if (ergebnis.Success)
-            await LadeEmailAsync();
+            RedeemResultDto ergebnis = await _hub.SetMyEmailAsync(eingabe.Trim());
+            await DisplayAlertAsync("E-Mail-Adresse", ergebnis.Message, "OK");
+            if (ergebnis.Success)
+                await LadeEmailAsync();
+        }
+        catch (Exception ex)
+        {
+            // The connection can drop after the check above; the server call then throws.
+            await DisplayAlertAsync("E-Mail-Adresse", "Nicht geändert: " + ex.Message, "OK");
+        }
     }
 
     protected override void OnAppearing()

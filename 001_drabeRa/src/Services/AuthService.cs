@@ -206,7 +206,7 @@ public class AuthService
             var result = await TryReadAuthResponseAsync(response);
             // This returns the server's Error text even when the request succeeded; null comes
             // back only when the body has Success but no Error.
-            return result?.Error ?? "Der Server hat nicht geantwortet.";
+            return result is { Success: true } ? result.Error : result?.Error ?? "Der Server hat nicht geantwortet.";
         }
         catch (Exception ex)
         {

@@ -135,6 +135,9 @@ public class StickiesHubService
             }
             catch (Exception ex)
             {
+                // A failed refresh leaves the hub started: it is stopped, so the status holds and
+                // the watchdog connects again.
+                if (IsConnected) await _hub.StopAsync();
                 SetStatus(HubConnectionStatus.Disconnected);
                 _log.Error("HubService", $"Verbindungsfehler: {ex.Message}");
                 throw;
@@ -145,12 +148,14 @@ public class StickiesHubService
 
     public async Task DisconnectAsync()
     {
-        // Beim expliziten Abmelden darf keine Wiederverbindung mehr ausgelöst werden.
-        _shouldStayConnected = false;
-        StopWatchdog();
         await _connectLock.WaitAsync();
         try
         {
+            // Beim expliziten Abmelden darf keine Wiederverbindung mehr ausgelöst werden.
+            // Under the lock, so a running ConnectAsync cannot switch them on again afterwards,
+            // and two calls do not stop the same watchdog.
+            _shouldStayConnected = false;
+            StopWatchdog();
             if (_hub is not null)
             {
                 // The hub is stopped before it is disposed and then cleared, so IsConnected
@@ -383,8 +388,8 @@ public class StickiesHubService
                 {
                     await ConnectAsync(token);
                     // The token is checked after ConnectAsync because DisconnectAsync may have
-                    // stopped the watchdog while the connect held the lock; without this the hub
-                    // would stay open after a logout.
+                    // stopped the watchdog while the connect waited for the lock; without this the
+                    // hub would stay open after a logout.
                     if (ct.IsCancellationRequested) // während des Connects beendet/abgemeldet -> wieder abbauen
                     {
                         await DisconnectAsync();

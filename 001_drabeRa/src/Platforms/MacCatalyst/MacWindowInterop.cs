@@ -195,11 +195,11 @@ public static class MacWindowInterop
 						return;
 					}
 
-					var top = window.SafeAreaInsets.Top;
-					// The current extra inset is subtracted so repeated calls do not stack.
-					// Example: top 28 with an existing extra of -28 gives 28 - (-28) = 56?, no:
-					// the window inset is then 0, so normal = 0 - (-28) = 28 and the same -28 is
-					// applied again.
+					// The root view's inset holds the extra inset (the window's does not), so the
+					// extra inset is subtracted and repeated calls do not stack.
+					// Example: top 28 with an existing extra of -28: the view's inset is then 0,
+					// so normal = 0 - (-28) = 28 and the same -28 is applied again.
+					var top = vc.View?.SafeAreaInsets.Top ?? 0;
 					var normal = top - vc.AdditionalSafeAreaInsets.Top;
 					// A zero inset means the window has no titlebar inset yet, so the loop retries
 					// rather than applying nothing.
