@@ -298,7 +298,6 @@ public partial class NotesListPage : ContentPage
 		try { _trashNotes = await _sync.GetDeletedNotesAsync(); }
 		catch (Exception ex)
 		{
-			_trashNotes = new();
 			_log.Warning("NotesListPage", "Papierkorb laden fehlgeschlagen: " + ex.Message);
 			await DisplayAlertAsync("Fehler", "Papierkorb laden fehlgeschlagen: " + ex.Message, "OK");
 		}
