@@ -313,7 +313,7 @@ public partial class NotesListPage : ContentPage
 			NotesListMode.Trash => "Papierkorb ▾",
 			_ => "🗂"
 		};
-		ModeMenuButton.BackgroundColor = isActive ? Colors.Transparent : (Color)Microsoft.Maui.Controls.Application.Current!.Resources["Primary"];
+		ModeMenuButton.BackgroundColor = isActive ? Colors.Transparent : (Color)Application.Current!.Resources["Primary"];
 		ModeMenuButton.TextColor = isActive ? NoteColorPalette.IsDarkTheme ? Color.FromArgb("#C9C9C9") : Color.FromArgb("#555555") : Colors.White;
 	}
 

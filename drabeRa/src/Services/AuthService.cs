@@ -300,10 +300,10 @@ public class AuthService
         // guessed at.
         if (expProp.ValueKind != JsonValueKind.Number || !expProp.TryGetInt64(out var expUnix))
             return true;
-        var expiry = System.DateTimeOffset.FromUnixTimeSeconds(expUnix);
+        var expiry = DateTimeOffset.FromUnixTimeSeconds(expUnix);
         // exp is Unix seconds; exp 1700000000 is expired once UtcNow reaches that instant,
         // equality included.
-        return expiry <= System.DateTimeOffset.UtcNow;
+        return expiry <= DateTimeOffset.UtcNow;
     }
 
     private static string? ExtractUsernameFromToken(string token)

@@ -25,7 +25,7 @@ public class MainWindowFrameService
     /// <summary>
     /// Wendet die gemerkte Lage auf <c>window</c> an und sichert sie bei jeder Aenderung.
     /// </summary>
-    public void Attach(Microsoft.Maui.Controls.Window window)
+    public void Attach(Window window)
     {
         // Restoring before hooking the events avoids saving the pre-restore default size.
         Restore(window);
@@ -37,7 +37,7 @@ public class MainWindowFrameService
         window.Destroying += (_, _) => SicherSpeichern(window, "Destroying");
     }
 
-    private void SicherSpeichern(Microsoft.Maui.Controls.Window window, string anlass)
+    private void SicherSpeichern(Window window, string anlass)
     {
         // Eine verlorene Fenster-Groesse ist keines Sturzes wert.
         try
@@ -51,7 +51,7 @@ public class MainWindowFrameService
     }
 
     /// <summary>Wendet eine gemerkte Lage an.</summary>
-    private void Restore(Microsoft.Maui.Controls.Window window)
+    private void Restore(Window window)
     {
         if (Parse(_settings.MainWindowFrame) is not { } parsed) return;
         // On Mac Catalyst the saved frame is parsed but never applied.
@@ -63,7 +63,7 @@ public class MainWindowFrameService
         _log.Info("MainWindow", $"Fensterlage wiederhergestellt: {parsed.Width:0}x{parsed.Height:0} bei {parsed.X:0}/{parsed.Y:0}");
     }
 
-    private void Save(Microsoft.Maui.Controls.Window window)
+    private void Save(Window window)
     {
         double x = window.X, y = window.Y, w = window.Width, h = window.Height;
         // NaN or tiny sizes appear while a window is still being laid out or minimized and would

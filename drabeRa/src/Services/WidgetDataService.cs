@@ -108,13 +108,12 @@ public class WidgetDataService
         // Null, empty or whitespace-only text yields an empty preview rather than null.
         if (string.IsNullOrWhiteSpace(text)) return string.Empty;
 
-        char[] lineSep2 = ['\n'];
         // Unifies CRLF and lone CR to LF, then drops blank and whitespace-only lines, so
         // "a\r\n\r\n  b " becomes "a b".
         var lines = text
             .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n')
-            .Split(lineSep2, StringSplitOptions.RemoveEmptyEntries)
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(l => l.Trim())
             .Where(l => l.Length > 0);
 
