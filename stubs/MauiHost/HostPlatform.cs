@@ -57,7 +57,7 @@ public sealed class HostPlatform
             host.Services = mauiApp.Services;
             host.Context = new MauiContext(new HostServices(host, mauiApp.Services));
             host.App = (Application)mauiApp.Services.GetRequiredService<IApplication>();
-            host.App.Handler = new HostAppHandler(host) { };
+            host.App.Handler = new HostAppHandler(host);
             host.MainWindow = host.OpenWindow(new ActivationState(host.Context));
             return Task.CompletedTask;
         });

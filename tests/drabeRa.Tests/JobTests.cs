@@ -16,7 +16,7 @@ public class JobTests(ServerFixture server)
     private static LocalNotificationCenter Center => LocalNotificationCenter.Current;
 
     [Fact]
-    public async Task Job01_SignIn_ConnectsAndOpensTheNotesList()
+    public async Task SignIn_ConnectsAndOpensTheNotesList()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna01");
@@ -25,7 +25,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job02_Register_ActivateWithTheMailedCode_AfterSendingItAgain()
+    public async Task Register_ActivateWithTheMailedCode_AfterSendingItAgain()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.UntilPage<LoginPage>();
@@ -50,7 +50,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job03_ForgotPassword_SetsANewOneWithTheMailedCode_AndSignsIn()
+    public async Task ForgotPassword_SetsANewOneWithTheMailedCode_AndSignsIn()
     {
         await server.AccountAsync("anna03");
         await using var app = await TestApp.StartAsync(server);
@@ -65,7 +65,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job04_AutoSignIn_AtTheNextStart_WithTheStoredToken()
+    public async Task AutoSignIn_AtTheNextStart_WithTheStoredToken()
     {
         string dataDirectory;
         await using (var first = await TestApp.StartAsync(server))
@@ -79,7 +79,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job05_ServerAddress_OldDefaultMigrates_AndChangesOnLoginPageAndInSettings()
+    public async Task ServerAddress_OldDefaultMigrates_AndChangesOnLoginPageAndInSettings()
     {
         await using var app = await TestApp.StartAsync(server, preferences: """{"server_url":"http://localhost:5174"}""");
         var settings = app.Get<SettingsService>();
@@ -98,7 +98,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job06_NotesList_PinnedFirst_SortGroupSearch_StatusBar_AndTileSize()
+    public async Task NotesList_PinnedFirst_SortGroupSearch_StatusBar_AndTileSize()
     {
         var (ben, _) = await server.OtherUserAsync("ben06");
         await using var app = await TestApp.StartAsync(server);
@@ -138,7 +138,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job07_ArchiveAndTrashViews_RestoreAndDeleteForGood()
+    public async Task ArchiveAndTrashViews_RestoreAndDeleteForGood()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna07");
@@ -186,7 +186,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job08_PinAndArchive_FromATilesContextMenu()
+    public async Task PinAndArchive_FromATilesContextMenu()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna08");
@@ -201,7 +201,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job09_CreateOpenEditAndSave_OnTheShellRoute()
+    public async Task CreateOpenEditAndSave_OnTheShellRoute()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna09");
@@ -223,7 +223,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job09_OnDesktop_EachNoteInItsOwnWindow_FrameAndOnTopRemembered()
+    public async Task OnDesktop_EachNoteInItsOwnWindow_FrameAndOnTopRemembered()
     {
         await using var app = await TestApp.StartAsync(server, platform: DevicePlatform.WinUI);
         await app.SignInAsync(server, "anna09w");
@@ -250,7 +250,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job10_NoteOptions_ColourPinAlarmChecklistAndDelete()
+    public async Task NoteOptions_ColourPinAlarmChecklistAndDelete()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna10");
@@ -285,7 +285,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job10_NoteOptions_SharingForTheOwner_LeavingForOthers()
+    public async Task NoteOptions_SharingForTheOwner_LeavingForOthers()
     {
         var (ben, pushes) = await server.OtherUserAsync("ben10");
         await using var app = await TestApp.StartAsync(server);
@@ -325,7 +325,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job11_LiveSync_PushesNotificationsAlarms_AndATapOpensTheNote()
+    public async Task LiveSync_PushesNotificationsAlarms_AndATapOpensTheNote()
     {
         var (ben, _) = await server.OtherUserAsync("ben11");
         await using var app = await TestApp.StartAsync(server);
@@ -358,7 +358,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job12_Settings_EachChoiceTakesEffect_ThenSignOut()
+    public async Task Settings_EachChoiceTakesEffect_ThenSignOut()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna12", stay: true);
@@ -404,7 +404,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job13_Directory_GroupsContactsAndInvitations()
+    public async Task Directory_GroupsContactsAndInvitations()
     {
         var (ben, _) = await server.OtherUserAsync("ben13");
         await using var app = await TestApp.StartAsync(server);
@@ -452,7 +452,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job14_AppLog_ListsEntries_CopiesOneAndAll()
+    public async Task AppLog_ListsEntries_CopiesOneAndAll()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna14");
@@ -468,7 +468,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job15_Help_OpensFromTheSettings()
+    public async Task Help_OpensFromTheSettings()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna15");
@@ -480,7 +480,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job16_CrashReports_KeptAsFilesOffline_SentOnceConnected()
+    public async Task CrashReports_KeptAsFilesOffline_SentOnceConnected()
     {
         await using var app = await TestApp.StartAsync(server);
         var folder = Path.Combine(app.DataDirectory, "crashreports");
@@ -502,7 +502,7 @@ public class JobTests(ServerFixture server)
     private static void DropFailingTask() => Task.Run(() => throw new InvalidOperationException("Absturz-Test"));
 
     [Fact]
-    public async Task Job17_WidgetFile_HoldsPinnedFirst_WithoutArchived()
+    public async Task WidgetFile_HoldsPinnedFirst_WithoutArchived()
     {
         await using var app = await TestApp.StartAsync(server);
         await app.SignInAsync(server, "anna17");
@@ -525,7 +525,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job18_MainWindowFrame_RememberedForTheNextStart()
+    public async Task MainWindowFrame_RememberedForTheNextStart()
     {
         string dataDirectory;
         await using (var first = await TestApp.StartAsync(server))
@@ -540,7 +540,7 @@ public class JobTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Job19_ConnectionUpkeep_ResumeReconnects_ServerErrorShown_DeletedAccountSignedOut()
+    public async Task ConnectionUpkeep_ResumeReconnects_ServerErrorShown_DeletedAccountSignedOut()
     {
         var (ben, _) = await server.OtherUserAsync("ben19");
         await using var app = await TestApp.StartAsync(server);
