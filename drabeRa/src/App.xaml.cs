@@ -64,7 +64,7 @@ public partial class App : Application
         {
             Title            = "RALNONO Stickies",
             TrailingContent  = shell.BuildTitleBarTrailing(),
-            BackgroundColor  = Color.FromArgb("#1C3A5E"),
+            BackgroundColor  = (Color)Resources["NavBar"],
             ForegroundColor  = Colors.White,
             HeightRequest    = 40,
         };
